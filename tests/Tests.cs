@@ -20,6 +20,7 @@ internal static class Tests
         Run("launcher: the application opens once the probe passes", OpensWhenReady);
         Run("wizard: company and account pages validate, then Install hands the values on", Install);
         Run("wizard: status page follows service-status.json and native.json", StatusPage);
+        Run("end to end: the wizard installs, the service serves, the launcher opens it, the service stops", EndToEnd);
         Console.WriteLine(passed + " passed, " + failed + " failed");
         return failed == 0 ? 0 : 1;
     }
@@ -141,6 +142,60 @@ internal static class Tests
             wizard.RefreshState();
             Check(Get<Label>(wizard, "InstallationTitle").Text == "Une vérification est nécessaire", "malformed status keeps the last state");
             Check(Get<TextBox>(wizard, "ShareAddress").Text == "" && Get<Button>(wizard, "ShareAction").Text == "Activer le réseau", "network disabled");
+        }
+    }
+
+    /// <summary>
+    /// Runs the programs as they are joined: the wizard's own Configure (runtime.py, connection.json,
+    /// the service under mono-service), the launcher's own start, probe and browser, then a stop. The
+    /// instance folder and connection.json are set aside and put back.
+    /// </summary>
+    private static void EndToEnd()
+    {
+        var root = AppDomain.CurrentDomain.BaseDirectory; var bin = Folder();
+        var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RenraRex");
+        var connection = Path.Combine(root, "connection.json"); var kept = data + ".kept"; var keptConnection = connection + ".kept";
+        Action stop = () => { using (var service = new System.ServiceProcess.ServiceController("RenraRexNative")) if (service.Status != System.ServiceProcess.ServiceControllerStatus.Stopped) { service.Stop(); service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30)); } };
+        stop();
+        if (Directory.Exists(data)) Directory.Move(data, kept);
+        if (File.Exists(connection)) File.Move(connection, keptConnection);
+        try
+        {
+            using (var wizard = new NativeManager(root, data, null))
+            {
+                Get<TextBox>(wizard, "Company").Text = "Atelier"; wizard.GoNext();
+                Get<TextBox>(wizard, "Username").Text = "admin"; Get<TextBox>(wizard, "Email").Text = "admin@atelier.ci";
+                Get<TextBox>(wizard, "Password").Text = Get<TextBox>(wizard, "ConfirmPassword").Text = "motdepasse1";
+                Get<NumericUpDown>(wizard, "LocalPort").Value = 18096;
+                var task = wizard.InstallAsync(); Pump(() => task.IsCompleted, 60);
+                Pump(() => { wizard.RefreshState(); return Get<Label>(wizard, "InstallationTitle").Text == "Votre espace est prêt"; }, 60);
+                Check(Get<Label>(wizard, "InstallationTitle").Text == "Votre espace est prêt", "ready: " + Get<Label>(wizard, "ValidationError").Text);
+            }
+            var native = File.ReadAllText(Path.Combine(data, "native.json"));
+            Check(native.Contains("18096") && !native.Contains("motdepasse1"), "native.json holds the port and no password");
+            // The launcher's browser stand-in hands the address to xdg-open, here one that records it.
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > \"" + bin + "/opened\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + bin + "/xdg-open").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            var url = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(connection))["url"];
+            using (var window = new LaunchWindow(root, LaunchReadiness.LocalAddress(url)))
+            {
+                var opening = window.BeginOpening(); var opened = Path.Combine(bin, "opened");
+                Pump(() => opening.IsCompleted && File.Exists(opened), 60);
+                Check(File.Exists(opened) && File.ReadAllText(opened).Trim() == "http://localhost:18096/", "browser opened on the address");
+            }
+            // Under Mono, OnStop's RequestAdditionalTime throws before the wait, so the host ends on stop.request by itself.
+            stop(); var status = Path.Combine(data, "service-status.json");
+            Pump(() => File.ReadAllText(status).Contains("\"stopped\""), 15);
+            Check(File.ReadAllText(status).Contains("\"stopped\""), "service stopped: " + File.ReadAllText(status));
+        }
+        finally
+        {
+            stop();
+            if (Directory.Exists(data)) Directory.Delete(data, true);
+            if (Directory.Exists(kept)) Directory.Move(kept, data);
+            if (File.Exists(connection)) File.Delete(connection);
+            if (File.Exists(keptConnection)) File.Move(keptConnection, connection);
         }
     }
 }
