@@ -184,10 +184,8 @@ internal static class Tests
                 Pump(() => opening.IsCompleted && File.Exists(opened), 60);
                 Check(File.Exists(opened) && File.ReadAllText(opened).Trim() == "http://localhost:18096/", "browser opened on the address");
             }
-            // Under Mono, OnStop's RequestAdditionalTime throws before the wait, so the host ends on stop.request by itself.
-            stop(); var status = Path.Combine(data, "service-status.json");
-            Pump(() => File.ReadAllText(status).Contains("\"stopped\""), 15);
-            Check(File.ReadAllText(status).Contains("\"stopped\""), "service stopped: " + File.ReadAllText(status));
+            stop();
+            Check(File.ReadAllText(Path.Combine(data, "service-status.json")).Contains("\"stopped\""), "service stopped: " + File.ReadAllText(Path.Combine(data, "service-status.json")));
         }
         finally
         {
