@@ -59,7 +59,7 @@ namespace System.ServiceProcess
         private int Pid()
         {
             int pid;
-            try { return int.TryParse(File.ReadAllText(LockFile).Trim(), out pid) && Directory.Exists("/proc/" + pid) ? pid : 0; }
+            try { return int.TryParse(File.ReadAllText(LockFile).Trim(), out pid) && Alive(pid) ? pid : 0; }
             catch (IOException) { return 0; }
         }
 

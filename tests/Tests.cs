@@ -107,10 +107,12 @@ internal static class Tests
             Get<TextBox>(wizard, "Company").Text = "  Atelier  ";
             Check(wizard.GoNext(), "company accepted");
             Get<TextBox>(wizard, "Username").Text = "admin";
-            Get<TextBox>(wizard, "Email").Text = "pas-une-adresse";
+            Get<TextBox>(wizard, "Email").Text = "   ";
             Get<TextBox>(wizard, "Password").Text = "motdepasse1";
             Get<TextBox>(wizard, "ConfirmPassword").Text = "motdepasse1";
             Action install = () => { var task = wizard.InstallAsync(); Pump(() => task.IsCompleted, 10); };
+            install(); Check(handed == null && error.Text.Contains("e-mail"), "empty e-mail refused");
+            Get<TextBox>(wizard, "Email").Text = "pas-une-adresse";
             install(); Check(handed == null && error.Text.Contains("e-mail"), "bad e-mail refused");
             Get<TextBox>(wizard, "Email").Text = "admin@atelier.ci";
             Get<TextBox>(wizard, "Password").Text = "court"; Get<TextBox>(wizard, "ConfirmPassword").Text = "court";
@@ -185,7 +187,16 @@ internal static class Tests
                 Check(File.Exists(opened) && File.ReadAllText(opened).Trim() == "http://localhost:18096/", "browser opened on the address");
             }
             stop();
-            Check(File.ReadAllText(Path.Combine(data, "service-status.json")).Contains("\"stopped\""), "service stopped: " + File.ReadAllText(Path.Combine(data, "service-status.json")));
+            var status = Path.Combine(data, "service-status.json");
+            Check(File.ReadAllText(status).Contains("\"stopped\""), "service stopped: " + File.ReadAllText(status));
+            // Started again after that stop, the service must still end when its host crashes.
+            using (var service = new System.ServiceProcess.ServiceController("RenraRexNative"))
+            {
+                service.Start(); Pump(() => File.ReadAllText(status).Contains("\"ready\""), 30);
+                Check(File.ReadAllText(status).Contains("\"ready\""), "ready after a restart: " + File.ReadAllText(status));
+                System.Diagnostics.Process.Start("pkill", "-KILL -f update_host.py").WaitForExit();
+                service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+            }
         }
         finally
         {

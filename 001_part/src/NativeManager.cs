@@ -301,7 +301,7 @@ internal class NativeManager : Form
     {
         if (string.IsNullOrWhiteSpace(user.Text)) return Invalid("Choisissez un identifiant.", user);
         try { var address = new System.Net.Mail.MailAddress(email.Text.Trim()); if (address.Address != email.Text.Trim()) throw new FormatException(); }
-        catch (FormatException) { return Invalid("Renseignez une adresse e-mail valide.", email); }
+        catch (Exception exception) when (exception is FormatException || exception is ArgumentException) { return Invalid("Renseignez une adresse e-mail valide.", email); }
         // Length is checked on the raw text, spaces included, and the confirmation must match
         // exactly.
         if (password.Text.Length < 10) return Invalid("Choisissez un mot de passe d’au moins 10 caractères.", password);

@@ -1,7 +1,7 @@
 /*
  * The service's start and stop callbacks share one file as a flag: OnStart creates the data
- * folder, launches the helper and watches for its exit, and OnStop writes the marker before
- * waiting. The exit handler checks that marker to tell a requested stop from a crash.
+ * folder, clears the marker, launches the helper and watches for its exit, and OnStop writes the
+ * marker before waiting. The exit handler checks that marker to tell a requested stop from a crash.
  */
 using System;
 using System.Diagnostics;
@@ -23,6 +23,8 @@ public class TorlelinService : ServiceBase {
     protected override void OnStart(string[] args) {
         string root = AppDomain.CurrentDomain.BaseDirectory;
         Directory.CreateDirectory(data);
+        // A marker left by an earlier stop would make a later crash look requested.
+        File.Delete(Path.Combine(data, "stop.request"));
         child = Process.Start(new ProcessStartInfo(Path.Combine(root, "python", "python.exe"), "\"" + Path.Combine(root, "native-host", "update_host.py") + "\" --data \"" + data + "\"") {
             UseShellExecute = false,
             CreateNoWindow = true,

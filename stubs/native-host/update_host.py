@@ -64,8 +64,6 @@ def main():
     parser.add_argument("--data", required=True)
     data = parser.parse_args().data
     stop = os.path.join(data, "stop.request")
-    if os.path.exists(stop):
-        os.remove(stop)
     host = Host(data)
     host.report("starting", "Lecture de la configuration…", 10)
     try:
