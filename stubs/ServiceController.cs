@@ -3,7 +3,7 @@
  * RenraRex-Configuration.exe and RenraRex.exe on a non-Windows build only. It drives Mono's
  * mono-service host on <application folder>/<service>.exe with one lock file in the temp folder:
  * the service is Running while that lock file names a live process, or while a process it started
- * and Stop noted is still alive, Stopped otherwise.
+ * and Stop noted is still alive, Stopped otherwise; Start removes a lock file that names no live process.
  */
 using System.Diagnostics;
 using System.IO;
@@ -33,8 +33,13 @@ namespace System.ServiceProcess
 
         public void Refresh() { }
 
+        /// <summary>
+        /// mono-service refuses to start while its lock file exists, and removes it only when stopped
+        /// by SIGTERM: the lock left by a service that ended otherwise (a host crash) goes first.
+        /// </summary>
         public void Start()
         {
+            if (Pid() == 0) File.Delete(LockFile);
             var root = AppDomain.CurrentDomain.BaseDirectory;
             Run("mono-service", "-l:" + LockFile + " -n:" + name + " -d:" + root + " " + Path.Combine(root, name + ".exe"));
         }
