@@ -33,8 +33,7 @@ public class TorlelinService : ServiceBase {
         // Without this, Exited never fires.
         child.EnableRaisingEvents = true;
         child.Exited += (s, e) => {
-            bool requested = File.Exists(Path.Combine(data, "stop.request"));
-            if (!requested) {
+            if (!File.Exists(Path.Combine(data, "stop.request"))) {
                 Environment.Exit(1);
             }
         };
@@ -46,11 +45,10 @@ public class TorlelinService : ServiceBase {
         RequestAdditionalTime(90000);
         if (child != null && !child.WaitForExit(80000)) {
             // /T also ends the helper's child processes; /F forces them.
-            var tree = Process.Start(new ProcessStartInfo("taskkill.exe", "/PID " + child.Id + " /T /F") {
+            using (var tree = Process.Start(new ProcessStartInfo("taskkill.exe", "/PID " + child.Id + " /T /F") {
                 UseShellExecute = false,
                 CreateNoWindow = true
-            });
-            using (tree) tree.WaitForExit();
+            })) tree.WaitForExit();
         }
     }
     public static void Main() { ServiceBase.Run(new TorlelinService()); }
