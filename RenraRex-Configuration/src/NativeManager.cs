@@ -15,6 +15,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -123,7 +124,7 @@ internal class NativeManager : Form
         var header = new Panel { Dock = DockStyle.Top, Height = 110, BackColor = Surface };
         Controls.Add(header); AddLogo(header);
         string[] labels = { "Entreprise", "Administrateur", "Installation" };
-        for (var i = 0; i < 3; i++)
+        for (var i = 0; i < labels.Length; i++)
         {
             // Step columns sit 208 pixels apart (x = 28, 236, 444); the connector runs from x+183
             // to x+200, so only the first two columns get one.
@@ -211,7 +212,7 @@ internal class NativeManager : Form
         country.Name = "Country"; country.AccessibleName = "Pays"; country.SetBounds(28, 171, 624, 29); country.DropDownStyle = ComboBoxStyle.DropDownList; country.Font = new Font("Segoe UI", 10); page.Controls.Add(country);
         // Read at construction: a JSON array of objects, each supplying a "code" and a "name"
         // string.
-        var values = json.Deserialize<List<Dictionary<string, string>>>(File.ReadAllText(Path.Combine(root, "countries.json"), System.Text.Encoding.UTF8));
+        var values = json.Deserialize<List<Dictionary<string, string>>>(File.ReadAllText(Path.Combine(root, "countries.json"), Encoding.UTF8));
         var countries = new List<Country>(); foreach (var value in values) countries.Add(new Country { Code = value["code"], Label = value["name"] });
         // The data source is bound before the default code is selected, so "ci" is chosen if it is
         // one of the loaded codes.
@@ -280,7 +281,7 @@ internal class NativeManager : Form
     /// Earlier steps show a check mark and the current one is highlighted; pages 0 and 1 also move
     /// focus to their first field.
     /// </summary>
-    private void ShowStep(int value) { step = value; for (var i = 0; i < 3; i++) { pages[i].Visible = i == step; stepNumbers[i].Text = i < step ? "✓" : (i + 1).ToString(); stepNumbers[i].BackColor = i == step ? Purple : Color.FromArgb(229, 227, 233); stepNumbers[i].ForeColor = i == step ? Color.White : Ink; stepLabels[i].ForeColor = i == step ? Purple : Muted; stepLabels[i].Font = new Font(Font, i == step ? FontStyle.Bold : FontStyle.Regular); } pages[step].BringToFront(); RefreshButtons(); if (step == 0) ActiveControl = company; else if (step == 1) ActiveControl = user; }
+    private void ShowStep(int value) { step = value; for (var i = 0; i < pages.Length; i++) { pages[i].Visible = i == step; stepNumbers[i].Text = i < step ? "✓" : (i + 1).ToString(); stepNumbers[i].BackColor = i == step ? Purple : Color.FromArgb(229, 227, 233); stepNumbers[i].ForeColor = i == step ? Color.White : Ink; stepLabels[i].ForeColor = i == step ? Purple : Muted; stepLabels[i].Font = new Font(Font, i == step ? FontStyle.Bold : FontStyle.Regular); } pages[step].BringToFront(); RefreshButtons(); if (step == 0) ActiveControl = company; else if (step == 1) ActiveControl = user; }
     internal void ToggleOptions() { advancedOpen = !advancedOpen; UpdateOptions(); }
     private void UpdateOptions()
     {
@@ -384,7 +385,7 @@ internal class NativeManager : Form
         RefreshButtons();
     }
     private string Address()
-    { var file = Path.Combine(root, "connection.json"); if (File.Exists(file)) { try { return json.Deserialize<Dictionary<string, string>>(File.ReadAllText(file, System.Text.Encoding.UTF8))["url"]; } catch (IOException) { } catch (ArgumentException) { } } var runtime = Path.Combine(data, "native.json"); if (File.Exists(runtime)) { try { return "http://localhost:" + json.Deserialize<Dictionary<string, object>>(File.ReadAllText(runtime, System.Text.Encoding.UTF8))["port"]; } catch (IOException) { } catch (ArgumentException) { } } return "http://localhost:8096"; }
+    { var file = Path.Combine(root, "connection.json"); if (File.Exists(file)) { try { return json.Deserialize<Dictionary<string, string>>(File.ReadAllText(file, Encoding.UTF8))["url"]; } catch (IOException) { } catch (ArgumentException) { } } var runtime = Path.Combine(data, "native.json"); if (File.Exists(runtime)) { try { return "http://localhost:" + json.Deserialize<Dictionary<string, object>>(File.ReadAllText(runtime, Encoding.UTF8))["port"]; } catch (IOException) { } catch (ArgumentException) { } } return "http://localhost:8096"; }
     /// <summary>
     /// Shell execution launches the application as a separate process; the wizard keeps running.
     /// </summary>
@@ -399,13 +400,13 @@ internal class NativeManager : Form
         // Runs the bundled interpreter on native/runtime.py with the given subcommand and the data
         // folder; PYTHONUTF8 puts Python in UTF-8 mode, and both output streams are decoded as
         // UTF-8 without a byte-order mark.
-        var info = new ProcessStartInfo(Path.Combine(root, "python/python.exe"), "\"" + Path.Combine(root, "native/runtime.py") + "\" " + args + " --data \"" + data + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true }; info.EnvironmentVariables["PYTHONUTF8"] = "1"; info.StandardOutputEncoding = new System.Text.UTF8Encoding(false); info.StandardErrorEncoding = new System.Text.UTF8Encoding(false); var process = Process.Start(info);
-        using (process)
+        var info = new ProcessStartInfo(Path.Combine(root, "python/python.exe"), "\"" + Path.Combine(root, "native/runtime.py") + "\" " + args + " --data \"" + data + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true }; info.EnvironmentVariables["PYTHONUTF8"] = "1"; info.StandardOutputEncoding = new UTF8Encoding(false); info.StandardErrorEncoding = new UTF8Encoding(false);
+        using (var process = Process.Start(info))
         {
             // Standard error is drained asynchronously before stdin is written or stdout read, so
             // neither pipe can fill and stall the child while the other is in use.
             var errors = process.StandardError.ReadToEndAsync();
-            if (input != null) { var bytes = System.Text.Encoding.UTF8.GetBytes(input); process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length); }
+            if (input != null) { var bytes = Encoding.UTF8.GetBytes(input); process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length); }
             // stdin is closed even when there is no input, so the script sees end of input instead
             // of waiting.
             process.StandardInput.Close();
@@ -418,9 +419,9 @@ internal class NativeManager : Form
         }
     }
     private void Configure(Dictionary<string, object> values)
-    { Python("configure", json.Serialize(values), null); File.WriteAllText(Path.Combine(root, "connection.json"), json.Serialize(new { url = "http://localhost:" + values["port"] }), new System.Text.UTF8Encoding(false)); Firewall(); Start(); }
+    { Python("configure", json.Serialize(values), null); File.WriteAllText(Path.Combine(root, "connection.json"), json.Serialize(new { url = "http://localhost:" + values["port"] }), new UTF8Encoding(false)); Firewall(); Start(); }
     private void Firewall()
-    { var process = Process.Start(new ProcessStartInfo(Path.Combine(root, "RenraRex-Setup.exe"), "firewall") { UseShellExecute = false, CreateNoWindow = true }); using (process) { process.WaitForExit(); if (process.ExitCode != 0) throw new Exception("L’accès au réseau local doit être vérifié dans le pare-feu Windows (profils privé et public)."); } }
+    { using (var process = Process.Start(new ProcessStartInfo(Path.Combine(root, "RenraRex-Setup.exe"), "firewall") { UseShellExecute = false, CreateNoWindow = true })) { process.WaitForExit(); if (process.ExitCode != 0) throw new Exception("L’accès au réseau local doit être vérifié dans le pare-feu Windows (profils privé et public)."); } }
     private async Task EnableNetworkAsync()
     {
         // Only busy is set here, not installing, so the status-file logic keeps control of

@@ -7,11 +7,14 @@
  * dialog closes.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Cache;
 using System.ServiceProcess;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -37,8 +40,8 @@ private bool busy;
 /// These default to the real implementations in the constructor but are fields, so they can be
 /// replaced.
 /// </summary>
-internal Func<System.Threading.Tasks.Task> StartServer;
-internal Func<System.Threading.Tasks.Task<bool>> Probe;
+internal Func<Task> StartServer;
+internal Func<Task<bool>> Probe;
 internal Action OpenApplication;
 
 internal LaunchWindow(string applicationRoot, Uri address)
@@ -46,20 +49,20 @@ internal LaunchWindow(string applicationRoot, Uri address)
 root = applicationRoot;
 url = address;
 Text = "RenraRex";
-Font = new System.Drawing.Font("Segoe UI", 10F);
-ClientSize = new System.Drawing.Size(490, 230);
-BackColor = System.Drawing.Color.FromArgb(246, 245, 247);
+Font = new Font("Segoe UI", 10F);
+ClientSize = new Size(490, 230);
+BackColor = Color.FromArgb(246, 245, 247);
 FormBorderStyle = FormBorderStyle.FixedDialog;
 MaximizeBox = false;
 StartPosition = FormStartPosition.CenterScreen;
 string icon = Path.Combine(root, "renrarex-desktop.ico");
-if (File.Exists(icon)) Icon = new System.Drawing.Icon(icon);
+if (File.Exists(icon)) Icon = new Icon(icon);
 var title = new Label
 {
 Text = "Ouverture de RenraRex",
-Font = new System.Drawing.Font("Segoe UI", 16F, System.Drawing.FontStyle.Bold),
+Font = new Font("Segoe UI", 16F, FontStyle.Bold),
 AutoSize = true,
-Location = new System.Drawing.Point(24, 22)
+Location = new Point(24, 22)
 };
 Controls.Add(title);
 message.SetBounds(24, 66, 442, 56);
@@ -81,17 +84,17 @@ try { Process.Start(new ProcessStartInfo(Path.Combine(root, "RenraRex-Configurat
 catch { message.Text = "L’ouverture de la configuration a été annulée."; }
 };
 Controls.Add(configure);
-var close = new Button { Text = "Fermer", Bounds = new System.Drawing.Rectangle(356, 168, 110, 34) };
+var close = new Button { Text = "Fermer", Bounds = new Rectangle(356, 168, 110, 34) };
 close.Click += (s, e) => Close();
 Controls.Add(close);
-StartServer = () => System.Threading.Tasks.Task.Run(() => EnsureService());
-Probe = () => System.Threading.Tasks.Task.Run(() => CheckReady());
+StartServer = () => Task.Run(() => EnsureService());
+Probe = () => Task.Run(() => CheckReady());
 OpenApplication = OpenBrowser;
 Shown += async (s, e) => await BeginOpening();
 FormClosing += (s, e) => closing = true;
 }
 
-internal async System.Threading.Tasks.Task BeginOpening()
+internal async Task BeginOpening()
 {
 if (busy || closing) return;
 busy = true;
@@ -118,7 +121,7 @@ Close();
 }
 return;
 }
-await System.Threading.Tasks.Task.Delay(750);
+await Task.Delay(750);
 }
 if (!closing) message.Text = "RenraRex n’est pas encore prêt. Réessayez ou ouvrez la configuration pour consulter son état.";
 }
@@ -200,15 +203,14 @@ internal static bool IsReady(string json, DateTime utcNow)
 {
 try
 {
-var serializer = new JavaScriptSerializer();
-var value = serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(json);
+var value = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
 if ((string)value["state"] != "ready") return false;
 // The age is the current Unix time in seconds minus updated_at; for example, with updated_at 1000
 // and a current time of 1020 the age is 20 and accepted, while at 1040 it is 40 and rejected.
 var age = (utcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds -
 Convert.ToDouble(value["updated_at"]);
 if (age < -5 || age > 35) return false;
-var checks = (System.Collections.Generic.Dictionary<string, object>)value["checks"];
+var checks = (Dictionary<string, object>)value["checks"];
 foreach (var key in new[] { "database", "redis", "backend", "worker", "automations", "recovery", "web" })
 {
 // Each key must be present and hold a JSON boolean true; a string "true" or a missing key fails.
@@ -247,7 +249,7 @@ Process.Start(new ProcessStartInfo(Path.Combine(root, "RenraRex-Configuration.ex
 return;
 }
 // A missing "url" key or a non-string value throws here and ends in the message box.
-var data = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, string>>(File.ReadAllText(connection));
+var data = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(connection));
 Uri url = LaunchReadiness.LocalAddress(data["url"]);
 Application.Run(new LaunchWindow(root, url));
 }
